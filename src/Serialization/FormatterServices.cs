@@ -102,7 +102,7 @@ namespace TalraZo.System.Runtime.Serialization {
             }
         }
 
-        private sealed class MemberInfoCache2 : Dictionary<MemberCacheKey, MemberInfo[]> {
+        private sealed class MemberInfoCache2 : Dictionary<TypeContextKey, MemberInfo[]> {
             public MemberInfoCache2(int capacity) : base(capacity) {
             }
         }
@@ -378,7 +378,9 @@ namespace TalraZo.System.Runtime.Serialization {
             RegisterSerializableType(typeof(string));
             RegisterSerializableType(typeof(StringComparer));
             RegisterSerializableType(typeof(StringComparison));
-            RegisterSerializableType(typeof(string).Assembly.GetType("System.SZArrayHelper+SZGenericArrayEnumerator`1", false));
+            Type szArrayEnumerator = typeof(string).Assembly.GetType("System.SZArrayHelper+SZGenericArrayEnumerator`1", false);
+            if (szArrayEnumerator != null)
+                RegisterSerializableType(szArrayEnumerator);
             RegisterSerializableType(typeof(System.Text.ASCIIEncoding));
             RegisterSerializableType(typeof(System.Text.Decoder));
             RegisterSerializableType(typeof(System.Text.Encoder));
@@ -408,6 +410,7 @@ namespace TalraZo.System.Runtime.Serialization {
 
             RegisterRuntimeTypeBindingRedirect("System.Runtime.Remoting.Messaging.Header", typeof(TalraZo.System.Runtime.Remoting.Messaging.Header));
             RegisterRuntimeTypeBindingRedirect("System.Runtime.Serialization.SerializationException", typeof(SerializationException));
+            RegisterRuntimeTypeBindingRedirect("System.UnitySerializationHolder", typeof(Surrogates.Binary.UnitySerializationHolder));
         }
 
         internal static void CheckSerializable(
@@ -518,7 +521,7 @@ namespace TalraZo.System.Runtime.Serialization {
             if (type == null)
                 throw new ArgumentNullException("type");
             MemberInfo[] members;
-            MemberCacheKey key = new MemberCacheKey(type, context);
+            TypeContextKey key = new TypeContextKey(type, context);
             lock (memberInfoCache) {
                 if (!memberInfoCache.TryGetValue(key, out members)) {
                     members = GetSerializableMembersCore(type);
@@ -647,7 +650,7 @@ namespace TalraZo.System.Runtime.Serialization {
                         for (int i = 0; i < fieldsLength; ++i) {
                             if (excluded == null || !excluded.Contains(fields[i].Name))
                                 if (fields[i].IsNotSerialized == false) {
-                                    aFields.Add(new ScopedFieldInfo(fields[i], s));
+                                    aFields.Add(new QualifiedFieldInfo(fields[i], s));
                                 }
                         }
                     }
@@ -801,6 +804,27 @@ namespace TalraZo.System.Runtime.Serialization {
         internal static bool TryGetRuntimeTypeRedirect(string typeName, out Type type) {
             TypeBindingKey key = new TypeBindingKey(runtimeAssemblyName, typeName, true);
             return typeRedirects.TryGetValue(key, out type);
+        }
+
+        internal static void GetFormattedType(Type type, out string assemblyName, out string typeName) {
+            TypeBindingKey key;
+            if (reverseTypeRedirects.TryGetValue(type, out key)) {
+                assemblyName = key.IsSimpleAssembly ? typeof(object).Assembly.FullName : key.AssemblyName;
+                typeName = key.TypeName;
+                return;
+            }
+            assemblyName = type.Assembly.FullName;
+            typeName = type.FullName;
+            TryReverseAssemblyRedirect(ref assemblyName);
+        }
+
+        internal static bool GetRuntimeType(Type type, out string typeName) {
+            TypeBindingKey key;
+            typeName = null;
+            if (!reverseTypeRedirects.TryGetValue(type, out key) || !key.IsSimpleAssembly)
+                return false;
+            typeName = key.TypeName;
+            return true;
         }
     }
 }
