@@ -1,0 +1,28 @@
+using System.ComponentModel;
+using TalraZo.System.Runtime.Serialization.Formatters.Binary;
+using Xunit;
+
+namespace TalraZo.Serialization.Tests
+{
+    [CollectionDefinition("Licence", DisableParallelization = true)]
+    public class LicenceCollection { }
+
+    [Collection("Licence")]
+    public class LicenceTests
+    {
+        [Fact]
+        public void WithoutALicenceTheFormatterIsRefused()
+        {
+            BinaryFormatter.initialized = false;
+            try
+            {
+                LicenseException refused = Assert.Throws<LicenseException>(() => new BinaryFormatter());
+                Assert.Contains("licence", refused.Message);
+            }
+            finally
+            {
+                BinaryFormatter.InitializeTypeTables();
+            }
+        }
+    }
+}
