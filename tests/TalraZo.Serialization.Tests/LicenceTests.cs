@@ -4,10 +4,10 @@ using Xunit;
 
 namespace TalraZo.Serialization.Tests
 {
-    [CollectionDefinition("Licence", DisableParallelization = true)]
+    [CollectionDefinition("Global state", DisableParallelization = true)]
     public class LicenceCollection { }
 
-    [Collection("Licence")]
+    [Collection("Global state")]
     public class LicenceTests
     {
         [Fact]

@@ -5,6 +5,10 @@ namespace TalraZo.System.Runtime.Remoting.Messaging
 	[Serializable]
 	public class Header
 	{
+		private Header()
+		{
+		}
+
 		public Header(string name, object value) : this(name, value, true)
 		{
 		}

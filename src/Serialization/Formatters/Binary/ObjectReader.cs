@@ -229,7 +229,8 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 					return assembly;
 			try
 			{
-				return Assembly.Load( simple ? name.Name : assemblyName );
+				Assembly loaded = Assembly.Load( simple ? name.Name : assemblyName );
+				return simple || loaded.FullName == assemblyName ? loaded : null;
 			}
 			catch( IOException )
 			{
