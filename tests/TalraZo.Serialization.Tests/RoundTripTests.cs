@@ -167,36 +167,23 @@ namespace TalraZo.Serialization.Tests
         }
 
         [Fact]
-        public void TheRuntimeFormatterReadsWhatThisOneWrites()
+        public void TheRuntimesFormatterAndThisOneReadEachOthersStreams()
         {
-            Node root = new Node { Name = "root" };
-            root.Children.Add(new Node { Name = "child", Parent = root });
-            object[] read = (object[])TestFormatter.ToRuntime(new object[] { new Primitives(), new Derived { Anything = new Point { X = 1 } }, root });
-            Assert.Equal(new Primitives(), read[0]);
-            Assert.Equal(2, ((Derived)read[1]).DerivedValue);
-            Assert.Equal(1, ((Derived)read[1]).BaseValue);
-            Assert.Same(read[2], ((Node)read[2]).Children[0].Parent);
-            Arrays arrays = (Arrays)TestFormatter.ToRuntime(new Arrays());
-            Assert.Equal(new Arrays().Rectangular, arrays.Rectangular);
-            Assert.Equal(new Arrays().Structs, arrays.Structs);
-            Assert.Equal(new Arrays().Objects, arrays.Objects);
-        }
-
-        [Fact]
-        public void ThisFormatterReadsWhatTheRuntimeOneWrites()
-        {
-            Node root = new Node { Name = "root" };
-            root.Children.Add(new Node { Name = "child", Parent = root });
-            object[] read = (object[])TestFormatter.FromRuntime(new object[] { new Primitives(), new Derived { Anything = new Point { X = 1 } }, root });
-            Assert.Equal(new Primitives(), read[0]);
-            Assert.Equal(2, ((Derived)read[1]).DerivedValue);
-            Assert.Equal(1, ((Derived)read[1]).BaseValue);
-            Assert.Same(read[2], ((Node)read[2]).Children[0].Parent);
-            Arrays arrays = (Arrays)TestFormatter.FromRuntime(new Arrays());
-            Assert.Equal(new Arrays().Rectangular, arrays.Rectangular);
-            Assert.Equal(new Arrays().Jagged[2], arrays.Jagged[2]);
-            Assert.Equal(new Arrays().Structs, arrays.Structs);
-            Assert.Equal(new Arrays().Objects, arrays.Objects);
+            foreach (Func<object, object> direction in new Func<object, object>[] { TestFormatter.ToRuntime, TestFormatter.FromRuntime })
+            {
+                Node root = new Node { Name = "root" };
+                root.Children.Add(new Node { Name = "child", Parent = root });
+                object[] read = (object[])direction(new object[] { new Primitives(), new Derived { Anything = new Point { X = 1 } }, root });
+                Assert.Equal(new Primitives(), read[0]);
+                Assert.Equal(2, ((Derived)read[1]).DerivedValue);
+                Assert.Equal(1, ((Derived)read[1]).BaseValue);
+                Assert.Same(read[2], ((Node)read[2]).Children[0].Parent);
+                Arrays arrays = (Arrays)direction(new Arrays());
+                Assert.Equal(new Arrays().Rectangular, arrays.Rectangular);
+                Assert.Equal(new Arrays().Jagged[2], arrays.Jagged[2]);
+                Assert.Equal(new Arrays().Structs, arrays.Structs);
+                Assert.Equal(new Arrays().Objects, arrays.Objects);
+            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;
-using System.Linq;
 using TalraZo.System.Runtime.Serialization;
 using TalraZo.System.Runtime.Serialization.Formatters.Binary;
 using TalraZo.System.Runtime.Serialization.Surrogates.Binary;
@@ -30,28 +29,21 @@ namespace TalraZo.Serialization.Tests
             }
         }
 
-        private static SurrogateSelector Selector()
+        private static BinaryFormatter Formatter()
         {
             SurrogateSelector selector = new SurrogateSelector();
             StreamingContext context = new StreamingContext(StreamingContextStates.All);
             BinarySurrogates.Register(selector, context);
             selector.AddSurrogate(typeof(Dictionary<string, int>), context, new DictionarySerializationSurrogate<string, int>());
             selector.AddSurrogate(typeof(LinkedList<int>), context, new LinkedListSerializationSurrogate<int>());
-            return selector;
-        }
-
-        private static MemoryStream Write(object graph)
-        {
-            BinaryFormatter.InitializeTypeTables();
-            MemoryStream stream = new MemoryStream();
-            new BinaryFormatter { SurrogateSelector = Selector() }.Serialize(stream, graph);
-            stream.Position = 0;
-            return stream;
+            BinaryFormatter formatter = TestFormatter.Create();
+            formatter.SurrogateSelector = selector;
+            return formatter;
         }
 
         private static T RoundTrip<T>(T graph)
         {
-            return (T)new BinaryFormatter { SurrogateSelector = Selector() }.Deserialize(Write(graph));
+            return TestFormatter.RoundTrip(graph, Formatter());
         }
 
         [Fact]
@@ -170,10 +162,13 @@ namespace TalraZo.Serialization.Tests
         public void RuntimeFormatterReadsWhatThisOneWrites()
         {
             object[] graph = {
-                new global::System.InvalidOperationException("outer", new global::System.ArgumentException("inner")),
+                new global::System.InvalidOperationException("outer", new global::System.Exception("inner")),
                 typeof(string), global::System.DBNull.Value, new Dictionary<string, int> { { "one", 1 }, { "two", 2 } } };
 
-            object[] copy = (object[])new global::System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(Write(graph));
+            MemoryStream stream = new MemoryStream();
+            Formatter().Serialize(stream, graph);
+            stream.Position = 0;
+            object[] copy = (object[])new global::System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
 
             global::System.Exception exception = (global::System.Exception)copy[0];
             Assert.IsType<global::System.InvalidOperationException>(exception);

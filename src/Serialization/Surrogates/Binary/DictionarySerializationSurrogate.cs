@@ -51,8 +51,8 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
             Type dictType = typeof(Dictionary<,>);
             Type myType = dictType.MakeGenericType(new Type[] { typeof(TKey), typeof(TValue) });
             
-            FieldInfo version = myType.GetField("version", BindingFlags.NonPublic | BindingFlags.Instance);
-            FieldInfo buckets = myType.GetField("buckets", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo version = myType.GetField("version", BindingFlags.NonPublic | BindingFlags.Instance) ?? myType.GetField("_version", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo buckets = myType.GetField("buckets", BindingFlags.NonPublic | BindingFlags.Instance) ?? myType.GetField("_buckets", BindingFlags.NonPublic | BindingFlags.Instance);
 
             info.AddValue("Version", (int)version.GetValue(obj));
             int[] buckets1 = (int[])buckets.GetValue(obj);
@@ -87,7 +87,7 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
             // when it is passed to the constructor
             // and its null, it becomes the "default" comparer.
 
-            FieldInfo _comparer = myType.GetField("comparer", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo _comparer = myType.GetField("comparer", BindingFlags.Instance | BindingFlags.NonPublic) ?? myType.GetField("_comparer", BindingFlags.Instance | BindingFlags.NonPublic);
             _comparer.SetValue(context.Object, (IEqualityComparer<TKey>)
                 context.SerializationInfo.GetValue("Comparer", typeof(IEqualityComparer<TKey>)));
 

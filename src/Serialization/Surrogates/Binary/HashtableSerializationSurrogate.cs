@@ -112,6 +112,6 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 
 
 		private static FieldInfo HashtableFieldInfo_buckets =
-			typeof( Hashtable ).GetField( "buckets", BindingFlags.Instance | BindingFlags.NonPublic );
+			typeof( Hashtable ).GetField( "buckets", BindingFlags.Instance | BindingFlags.NonPublic ) ?? typeof( Hashtable ).GetField( "_buckets", BindingFlags.Instance | BindingFlags.NonPublic );
 	}
 }
