@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Reflection;
 using TalraZo.System.Runtime.Serialization;
 
 namespace TalraZo.System.Runtime.Remoting.Messaging
@@ -19,11 +18,7 @@ namespace TalraZo.System.Runtime.Remoting.Messaging
 		string MethodName { get; }
 		string TypeName { get; }
 		object MethodSignature { get; }
-		int ArgCount { get; }
 		object[] Args { get; }
-		object GetArg( int argNum );
-		bool HasVarArgs { get; }
-		MethodBase MethodBase { get; }
 	}
 
 	/// <summary>A method call.</summary>
