@@ -79,11 +79,6 @@ namespace TalraZo.System.Runtime.Serialization
 			get { return info; }
 		}
 
-		public StreamingContext Context
-		{
-			get { return context; }
-		}
-
 		internal void Invoke()
 		{
 			callback.OnDeserialization( ReferenceEquals( callback, obj ) ? null : this );

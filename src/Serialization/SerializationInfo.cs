@@ -41,11 +41,6 @@ namespace TalraZo.System.Runtime.Serialization
 			FormatterServices.GetFormattedType( type, out assemblyName, out fullTypeName );
 		}
 
-		public int MemberCount
-		{
-			get { return names.Count; }
-		}
-
 		public void AddValue( string name, object value, Type type )
 		{
 			if( name == null )
@@ -67,11 +62,6 @@ namespace TalraZo.System.Runtime.Serialization
 		public void AddValue( string name, int value )
 		{
 			AddValue( name, value, typeof( int ) );
-		}
-
-		public void AddValue( string name, bool value )
-		{
-			AddValue( name, value, typeof( bool ) );
 		}
 
 		public object GetValue( string name, Type type )

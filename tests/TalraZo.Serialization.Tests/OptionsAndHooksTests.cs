@@ -108,7 +108,7 @@ namespace TalraZo.Serialization.Tests
         public void AnObjectReferenceIsReplacedByItsRealObjectAlsoAlongAChain()
         {
             Proxy proxy = new Proxy { Name = "real", Twice = true };
-            object[] read = TestFormatter.RoundTrip(new object[] { proxy, new Node { Parent = null, Self = null }, proxy });
+            object[] read = TestFormatter.RoundTrip(new object[] { proxy, new Node(), proxy });
             Assert.Equal("real", ((Node)read[0]).Name);
             Assert.Same(read[0], read[2]);
         }
