@@ -16,11 +16,7 @@ namespace TalraZo.Serialization.Tests
         public int Weight;
     }
 
-    public class Calculator
-    {
-        public int Add(int a, int b) => a + b;
-        public Parcel Weigh(Parcel parcel, out Parcel copy) => copy = parcel;
-    }
+    public class Calculator { }
 
     public class MessageTests
     {
