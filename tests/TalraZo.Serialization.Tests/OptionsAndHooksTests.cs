@@ -157,16 +157,16 @@ namespace TalraZo.Serialization.Tests
         [Fact]
         public void BothTypeFormatsReadBack()
         {
+            BinaryFormatter formatter = TestFormatter.Create();
             foreach (FormatterTypeStyle style in new[] { FormatterTypeStyle.TypesAlways, FormatterTypeStyle.TypesWhenNeeded })
             {
-                BinaryFormatter formatter = TestFormatter.Create();
                 formatter.TypeFormat = style;
                 MemoryStream stream = new MemoryStream();
                 formatter.Serialize(stream, new List<int> { 1, 2 });
                 Assert.Equal(style == FormatterTypeStyle.TypesAlways ? 4 : 2, stream.ToArray()[17]);
-                Assert.Equal(new List<int> { 1, 2 }, TestFormatter.RoundTrip(new List<int> { 1, 2 }, formatter));
-                Assert.Equal(new Primitives(), TestFormatter.RoundTrip(new Primitives(), formatter));
             }
+            Assert.Equal(new List<int> { 1, 2 }, TestFormatter.RoundTrip(new List<int> { 1, 2 }, formatter));
+            Assert.Equal(new Primitives(), TestFormatter.RoundTrip(new Primitives(), formatter));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using TalraZo.System.Runtime.Serialization.Formatters;
 using TalraZo.System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 using SerializationException = TalraZo.System.Runtime.Serialization.SerializationException;
@@ -169,8 +170,10 @@ namespace TalraZo.Serialization.Tests
         [Fact]
         public void TheRuntimesFormatterAndThisOneReadEachOthersStreams()
         {
-            foreach (Func<object, object> direction in new Func<object, object>[] { TestFormatter.ToRuntime, TestFormatter.FromRuntime })
+            foreach (FormatterTypeStyle style in new[] { FormatterTypeStyle.TypesAlways, FormatterTypeStyle.TypesWhenNeeded })
+            foreach (Func<object, FormatterTypeStyle, object> send in new Func<object, FormatterTypeStyle, object>[] { TestFormatter.ToRuntime, TestFormatter.FromRuntime })
             {
+                Func<object, object> direction = graph => send(graph, style);
                 Node root = new Node { Name = "root" };
                 root.Children.Add(new Node { Name = "child", Parent = root });
                 object[] read = (object[])direction(new object[] { new Primitives(), new Derived { Anything = new Point { X = 1 } }, root });

@@ -1,6 +1,8 @@
 using System.IO;
+using TalraZo.System.Runtime.Serialization.Formatters;
 using TalraZo.System.Runtime.Serialization.Formatters.Binary;
 using RuntimeFormatter = System.Runtime.Serialization.Formatters.Binary.BinaryFormatter;
+using RuntimeTypeStyle = System.Runtime.Serialization.Formatters.FormatterTypeStyle;
 
 namespace TalraZo.Serialization.Tests
 {
@@ -23,21 +25,25 @@ namespace TalraZo.Serialization.Tests
         }
 
         /// <summary>Written by this formatter, read by the runtime's.</summary>
-        internal static object ToRuntime(object graph)
+        internal static object ToRuntime(object graph, FormatterTypeStyle style)
         {
             MemoryStream stream = new MemoryStream();
-            Create().Serialize(stream, graph);
+            BinaryFormatter formatter = Create();
+            formatter.TypeFormat = style;
+            formatter.Serialize(stream, graph);
             stream.Position = 0;
-            return new RuntimeFormatter().Deserialize(stream);
+            return new RuntimeFormatter { TypeFormat = (RuntimeTypeStyle)style }.Deserialize(stream);
         }
 
         /// <summary>Written by the runtime's formatter, read by this one.</summary>
-        internal static object FromRuntime(object graph)
+        internal static object FromRuntime(object graph, FormatterTypeStyle style)
         {
             MemoryStream stream = new MemoryStream();
-            new RuntimeFormatter().Serialize(stream, graph);
+            new RuntimeFormatter { TypeFormat = (RuntimeTypeStyle)style }.Serialize(stream, graph);
             stream.Position = 0;
-            return Create().Deserialize(stream);
+            BinaryFormatter formatter = Create();
+            formatter.TypeFormat = style;
+            return formatter.Deserialize(stream);
         }
     }
 }

@@ -137,7 +137,8 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				metadata.Names[ i ] = reader.ReadString();
 				metadata.BinaryTypes[ i ] = TypePrefix.ObjectType;
 			}
-			if( code == BinaryHeader.SystemClassWithMembersAndTypes || code == BinaryHeader.ClassWithMembersAndTypes )
+			bool withTypes = code == BinaryHeader.SystemClassWithMembersAndTypes || code == BinaryHeader.ClassWithMembersAndTypes;
+			if( withTypes )
 			{
 				for( int i = 0; i < count; i++ )
 					metadata.BinaryTypes[ i ] = (TypePrefix)reader.ReadByte();
@@ -155,7 +156,16 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				MemberInfo[] members = FormatterServices.GetSerializableMembers( metadata.Type, formatter.Context );
 				metadata.Members = new MemberInfo[ count ];
 				for( int i = 0; i < count; i++ )
+				{
 					metadata.Members[ i ] = Array.Find( members, m => m.Name == metadata.Names[ i ] );
+					// Without member types a primitive member is a bare value of its local field's type.
+					Type fieldType = metadata.Members[ i ] == null ? null : ((FieldInfo)metadata.Members[ i ]).FieldType;
+					if( !withTypes && fieldType != null && TypeTable.GetTypePrefix( fieldType ) == TypePrefix.PrimitiveType )
+					{
+						metadata.BinaryTypes[ i ] = TypePrefix.PrimitiveType;
+						metadata.TypeInfos[ i ] = TypeTable.GetBinaryTypeCode( fieldType );
+					}
+				}
 			}
 			return metadata;
 		}

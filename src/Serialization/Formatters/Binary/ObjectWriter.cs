@@ -17,7 +17,6 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 		private Dictionary<string, long> libraries = new Dictionary<string, long>();
 		private Dictionary<Type, TypeMetadata> typeMetadata = new Dictionary<Type, TypeMetadata>();
 		private List<KeyValuePair<TypeMetadata, long>> writtenClasses = new List<KeyValuePair<TypeMetadata, long>>();
-		private bool memberTypesWritten;
 
 		internal ObjectWriter( BinaryFormatter formatter )
 		{
@@ -125,10 +124,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				writtenClasses.Add( new KeyValuePair<TypeMetadata, long>( metadata, id ) );
 			}
 
-			bool outerTypesWritten = memberTypesWritten;
-			memberTypesWritten = withTypes;
 			metadata.WriteMemberValues( this, writer, values );
-			memberTypesWritten = outerTypesWritten;
 		}
 
 		private void WriteArray( BinaryWriter writer, long id, Array array )
@@ -149,8 +145,6 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 					WritePrimitive( writer, elementType, value );
 				return;
 			}
-			bool outerTypesWritten = memberTypesWritten;
-			memberTypesWritten = true;
 			if( rank == 1 && zeroBased && (elementType == typeof( object ) || elementType == typeof( string )) )
 			{
 				writer.Write( (byte)(elementType == typeof( object ) ? BinaryHeader.ArraySingleObject : BinaryHeader.ArraySingleString) );
@@ -192,7 +186,6 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				StoreValue( writer, elementType, value );
 			}
 			WriteNulls( writer, nulls );
-			memberTypesWritten = outerTypesWritten;
 		}
 
 		private static void WriteNulls( BinaryWriter writer, int count )
@@ -256,7 +249,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 		/// <summary>Writes a member value: raw for a primitive member, else a record.</summary>
 		internal void StoreValue( BinaryWriter writer, Type type, object value )
 		{
-			if( memberTypesWritten && TypeTable.GetTypePrefix( type ) == TypePrefix.PrimitiveType )
+			if( TypeTable.GetTypePrefix( type ) == TypePrefix.PrimitiveType )
 			{
 				WritePrimitive( writer, type, value );
 				return;
