@@ -183,6 +183,11 @@ namespace TalraZo.Serialization.Tests
             Assert.Equal(5, seen[0].Value);
             stream.Position = 0;
             Assert.Equal("graph", formatter.Deserialize(stream));
+            stream = new MemoryStream();
+            formatter.Serialize(stream, null, new[] { new Header("null graph", 6) });
+            stream.Position = 0;
+            Assert.Null(formatter.Deserialize(stream, headers => seen = headers));
+            Assert.Equal("null graph", seen[0].Name);
         }
 
         [Fact]

@@ -23,11 +23,14 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 			this.formatter = formatter;
 		}
 
-		/// <summary>Writes the graph (id 1), then the headers (id 2), then every object they reach.</summary>
+		/// <summary>Writes the graph (id 1, kept when it is null), then the headers (id 2), then every object they reach.</summary>
 		internal void Serialize( BinaryWriter writer, object graph, Header[] headers )
 		{
 			if( graph == null )
+			{
 				writer.Write( (byte)BinaryHeader.ObjectNull );
+				_ = idGenerator.NextId;
+			}
 			else
 				Enqueue( graph );
 			if( headers != null )
