@@ -191,35 +191,6 @@ namespace TalraZo.Serialization.Tests
         }
 
         [Fact]
-        public void TypeAndRuntimeTypeRedirectsChangeTheNamesWrittenAndTheTypesRead()
-        {
-            FormatterServices.RegisterTypeBindingRedirect("Legacy.Thing, LegacyAssembly", typeof(RedirectedThing));
-            FormatterServices.RegisterRuntimeTypeBindingRedirect("System.LegacyRuntimeThing", typeof(RuntimeThing));
-            MemoryStream stream = new MemoryStream();
-            TestFormatter.Create().Serialize(stream, new object[] { new RedirectedThing { X = 1 }, new RuntimeThing { X = 2 } });
-            string text = Encoding.UTF8.GetString(stream.ToArray());
-            Assert.Contains("Legacy.Thing", text);
-            Assert.Contains("LegacyAssembly", text);
-            Assert.Contains("System.LegacyRuntimeThing", text);
-            stream.Position = 0;
-            object[] read = (object[])TestFormatter.Create().Deserialize(stream);
-            Assert.Equal(1, ((RedirectedThing)read[0]).X);
-            Assert.Equal(2, ((RuntimeThing)read[1]).X);
-        }
-
-        [Fact]
-        public void RegistrationAndResolversMakeTypesSerializableAndConstructible()
-        {
-            FormatterServices.RegisterSerializableType(typeof(Unmarked));
-            FormatterServices.ResolveTypeIsSerializable += (s, e) => e.Result |= e.Type == typeof(ResolvedUnmarked);
-            FormatterServices.ResolveObjectConstruction += (s, e) => { if (e.Type == typeof(Constructed)) e.Result = new Constructed(0); };
-            Assert.Equal(1, TestFormatter.RoundTrip(new Unmarked { X = 1 }).X);
-            Assert.Equal(2, TestFormatter.RoundTrip(new ResolvedUnmarked { X = 2 }).X);
-            Assert.Equal(3, TestFormatter.RoundTrip(new Constructed(3)).X);
-            Assert.Throws<MissingMethodException>(() => TestFormatter.RoundTrip(new NeverConstructed(4)));
-        }
-
-        [Fact]
         public void FormatterServicesPublicCalls()
         {
             MemberInfo[] members = FormatterServices.GetSerializableMembers(typeof(Derived));
@@ -278,6 +249,39 @@ namespace TalraZo.Serialization.Tests
 
 namespace TalraZo.Serialization.Tests
 {
+    [Collection("Global state")]
+    public class RegistrationTests
+    {
+        [Fact]
+        public void TypeAndRuntimeTypeRedirectsChangeTheNamesWrittenAndTheTypesRead()
+        {
+            FormatterServices.RegisterTypeBindingRedirect("Legacy.Thing, LegacyAssembly", typeof(RedirectedThing));
+            FormatterServices.RegisterRuntimeTypeBindingRedirect("System.LegacyRuntimeThing", typeof(RuntimeThing));
+            MemoryStream stream = new MemoryStream();
+            TestFormatter.Create().Serialize(stream, new object[] { new RedirectedThing { X = 1 }, new RuntimeThing { X = 2 } });
+            string text = Encoding.UTF8.GetString(stream.ToArray());
+            Assert.Contains("Legacy.Thing", text);
+            Assert.Contains("LegacyAssembly", text);
+            Assert.Contains("System.LegacyRuntimeThing", text);
+            stream.Position = 0;
+            object[] read = (object[])TestFormatter.Create().Deserialize(stream);
+            Assert.Equal(1, ((RedirectedThing)read[0]).X);
+            Assert.Equal(2, ((RuntimeThing)read[1]).X);
+        }
+
+        [Fact]
+        public void RegistrationAndResolversMakeTypesSerializableAndConstructible()
+        {
+            FormatterServices.RegisterSerializableType(typeof(Unmarked));
+            FormatterServices.ResolveTypeIsSerializable += (s, e) => e.Result |= e.Type == typeof(ResolvedUnmarked);
+            FormatterServices.ResolveObjectConstruction += (s, e) => { if (e.Type == typeof(Constructed)) e.Result = new Constructed(0); };
+            Assert.Equal(1, TestFormatter.RoundTrip(new Unmarked { X = 1 }).X);
+            Assert.Equal(2, TestFormatter.RoundTrip(new ResolvedUnmarked { X = 2 }).X);
+            Assert.Equal(3, TestFormatter.RoundTrip(new Constructed(3)).X);
+            Assert.Throws<MissingMethodException>(() => TestFormatter.RoundTrip(new NeverConstructed(4)));
+        }
+    }
+
     [Collection("Global state")]
     public class AssemblyRedirectTests
     {
