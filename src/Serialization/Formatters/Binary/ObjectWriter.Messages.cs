@@ -134,7 +134,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				BinaryFormatter rootFormatter = new BinaryFormatter( selector, formatter.Context );
 				rootFormatter.TypeFormat = formatter.TypeFormat;
 				rootFormatter.AssemblyFormat = formatter.AssemblyFormat;
-				new ObjectWriter( rootFormatter ).Serialize( writer, root ?? new object[ 0 ], headers );
+				new ObjectWriter( rootFormatter ).Serialize( writer, root, headers );
 			}
 			writer.Write( (byte)BinaryHeader.MessageEnd );
 		}
