@@ -30,6 +30,7 @@ namespace TalraZo
 		internal static readonly string TypeNotFound = "Unable to find type {0}.";
 		internal static readonly string DuplicateValue = "A value named {0} has already been added.";
 		internal static readonly string ValueNotFound = "No value named {0} was found.";
+		internal static readonly string TypeSecurity = "Type {0} may not be deserialized at the Low filter level: it is a {1}.";
 		internal static readonly string UnresolvedFixups = "The object graph has references that were never resolved.";
 	}
 }

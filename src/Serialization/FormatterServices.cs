@@ -448,8 +448,15 @@ namespace TalraZo.System.Runtime.Serialization {
             }
         }
 
+        // The remoting types that the Low filter level refuses to deserialize.
+        private static readonly Type[] advancedTypes = { typeof(Delegate), typeof(ObjRef), typeof(IEnvoyInfo), typeof(System.Runtime.Remoting.Lifetime.ISponsor) };
+
         [CLSCompliant(false)]
         public static void CheckTypeSecurity(Type type, TypeFilterLevel securityLevel) {
+            if (securityLevel == TypeFilterLevel.Low)
+                foreach (Type advancedType in advancedTypes)
+                    if (advancedType.IsAssignableFrom(type))
+                        throw new SecurityException(String.Format(CultureInfo.CurrentCulture, AssemblyResources.TypeSecurity, type.FullName, advancedType.FullName));
         }
 
         public static Object[] GetObjectData(Object obj, MemberInfo[] members) {

@@ -52,6 +52,12 @@ namespace TalraZo.Serialization.Tests
         public void OnDeserialization(object sender) => SeenName = Child.Name;
     }
 
+    [Serializable]
+    public class Sponsor : global::System.Runtime.Remoting.Lifetime.ISponsor
+    {
+        public TimeSpan Renewal(global::System.Runtime.Remoting.Lifetime.ILease lease) => TimeSpan.Zero;
+    }
+
     public class PlainBase { public int X; }
     public class Plain : PlainBase { }
 
@@ -167,6 +173,16 @@ namespace TalraZo.Serialization.Tests
             }
             Assert.Equal(new List<int> { 1, 2 }, TestFormatter.RoundTrip(new List<int> { 1, 2 }, formatter));
             Assert.Equal(new Primitives(), TestFormatter.RoundTrip(new Primitives(), formatter));
+        }
+
+        [Fact]
+        public void TheLowFilterLevelRefusesRemotingTypes()
+        {
+            BinaryFormatter formatter = TestFormatter.Create();
+            Assert.IsType<Sponsor>(TestFormatter.RoundTrip(new Sponsor(), formatter));
+            formatter.FilterLevel = TypeFilterLevel.Low;
+            Assert.Equal(5, TestFormatter.RoundTrip(new Version1 { X = 5 }, formatter).X);
+            Assert.Throws<global::System.Security.SecurityException>(() => TestFormatter.RoundTrip(new Sponsor(), formatter));
         }
 
         [Fact]

@@ -147,6 +147,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 			}
 			string assemblyName = code == BinaryHeader.ClassWithMembers || code == BinaryHeader.ClassWithMembersAndTypes ? libraries[ reader.ReadInt32() ] : null;
 			metadata.Type = ResolveType( assemblyName, typeName );
+			FormatterServices.CheckTypeSecurity( metadata.Type, formatter.FilterLevel );
 
 			ISurrogateSelector selector;
 			metadata.UsesInfo = typeof( ISerializable ).IsAssignableFrom( metadata.Type ) ||
