@@ -127,12 +127,16 @@ namespace TalraZo.Serialization.Tests
             names.Add("a", "2");
             names.Add("b", "3");
 
+            NameValueCollection ordinal = new NameValueCollection(global::System.StringComparer.Ordinal) { { "a", "1" }, { "A", "2" } };
+
             LockedNames copy = RoundTrip(names.Lock());
+            NameValueCollection ordinalCopy = RoundTrip(ordinal);
 
             Assert.Equal(new[] { "a", "b" }, copy.AllKeys);
             Assert.Equal(new[] { "1", "2" }, copy.GetValues("a"));
             Assert.Equal("3", copy["b"]);
             Assert.Throws<global::System.NotSupportedException>(() => copy.Add("c", "4"));
+            Assert.Equal("2", ordinalCopy["A"]);
         }
 
         [Fact]

@@ -25,6 +25,8 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
         private static FieldInfo _readOnly;
         private static FieldInfo _keyComparer;
         private static FieldInfo _defaultComparer;
+        private static ConstructorInfo _keyComparerConstructor;
+        private static ConstructorInfo _hashProviderConstructor;
 
         static NameObjectCollectionBaseSerializationSurogate()
         {
@@ -43,6 +45,8 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
             _keyComparer = baseType.GetField("_keyComparer", _flags);
 
             _defaultComparer = baseType.GetField("defaultComparer", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            _keyComparerConstructor = baseType.GetConstructor(_flags, null, new Type[] { typeof(IEqualityComparer) }, null);
+            _hashProviderConstructor = baseType.GetConstructor(_flags, null, new Type[] { typeof(IHashCodeProvider), typeof(IComparer) }, null);
 
             ArrayList entriesArray = (ArrayList)_entriesArray.GetValue(dummyDictionary);
             if (entriesArray.Count > 0)
@@ -60,7 +64,7 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
         {
             if (e.Type == typeof(TextInfo))
             {
-                e.Result = CultureInfo.CurrentCulture.TextInfo;
+                e.Result = CultureInfo.InvariantCulture.TextInfo;
             }
             else if (e.Type == typeof(CompareInfo))
             {
@@ -158,6 +162,12 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
                 if (comparer == null || hcp == null)
                     throw new SerializationException();
             }
+
+            // The base constructor sets the key comparer and gives the collection an empty table that uses it
+            if (keyComparer == null)
+                _hashProviderConstructor.Invoke(obj, new object[] { hcp, comparer });
+            else
+                _keyComparerConstructor.Invoke(obj, new object[] { keyComparer });
 
             if (keyArray == null || valueArray == null)
                 throw new SerializationException();
