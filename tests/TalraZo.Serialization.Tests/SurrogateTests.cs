@@ -29,6 +29,12 @@ namespace TalraZo.Serialization.Tests
             }
         }
 
+        private sealed class IgnoreCase<T> : EqualityComparer<T>
+        {
+            public override bool Equals(T x, T y) => global::System.StringComparer.OrdinalIgnoreCase.Equals(x, y);
+            public override int GetHashCode(T obj) => global::System.StringComparer.OrdinalIgnoreCase.GetHashCode(obj);
+        }
+
         private static BinaryFormatter Formatter()
         {
             SurrogateSelector selector = new SurrogateSelector();
@@ -144,10 +150,12 @@ namespace TalraZo.Serialization.Tests
         {
             Dictionary<string, int> dictionary = new Dictionary<string, int> { { "one", 1 }, { "two", 2 } };
             LinkedList<int> list = new LinkedList<int>(new[] { 3, 1, 2 });
+            Dictionary<string, int> ignoringCase = new Dictionary<string, int>(new IgnoreCase<string>()) { { "one", 1 } };
 
-            object[] copy = RoundTrip(new object[] { dictionary, list });
+            object[] copy = RoundTrip(new object[] { dictionary, list, ignoringCase });
 
             Assert.Equal(dictionary, (Dictionary<string, int>)copy[0]);
+            Assert.Equal(1, ((Dictionary<string, int>)copy[2])["ONE"]);
             Assert.Equal(new[] { 3, 1, 2 }, (LinkedList<int>)copy[1]);
         }
 

@@ -31,8 +31,10 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 
         static void FormatterServices_ResolveTypeIsSerializable(object sender, ResolveTypeIsSerializableEventArgs e)
         {
-            if (e.Type.IsGenericType)
-                e.Result = (e.Type.GetGenericTypeDefinition().IsSubclassOf(typeof(EqualityComparer<>)));
+            // an open definition derives from a constructed EqualityComparer<T>, never from the open EqualityComparer<>
+            Type baseType = e.Type.IsGenericType ? e.Type.GetGenericTypeDefinition().BaseType : null;
+            if (baseType != null && baseType.IsGenericType)
+                e.Result = (baseType.GetGenericTypeDefinition() == typeof(EqualityComparer<>));
         }
 
         /// <inheritdoc/>
