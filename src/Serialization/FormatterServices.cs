@@ -740,6 +740,9 @@ namespace TalraZo.System.Runtime.Serialization {
                     if (!dontSerialize.Contains(memberNames[i]))
                         dontSerialize.Add(memberNames[i], memberNames[i]);
             }
+            // Member lists cached before this registration still hold these members.
+            lock (memberInfoCache)
+                memberInfoCache.Clear();
         }
 
         internal static bool IsTypeSerializableByResolver(Type type) {
