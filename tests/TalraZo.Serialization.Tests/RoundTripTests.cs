@@ -56,7 +56,9 @@ namespace TalraZo.Serialization.Tests
     public class Base
     {
         private int value = 1;
+        protected int shared = 3;
         public int BaseValue => value;
+        public int SharedValue => shared;
     }
 
     [Serializable]
@@ -180,6 +182,7 @@ namespace TalraZo.Serialization.Tests
                 Assert.Equal(new Primitives(), read[0]);
                 Assert.Equal(2, ((Derived)read[1]).DerivedValue);
                 Assert.Equal(1, ((Derived)read[1]).BaseValue);
+                Assert.Equal(3, ((Derived)read[1]).SharedValue);
                 Assert.Same(read[2], ((Node)read[2]).Children[0].Parent);
                 Arrays arrays = (Arrays)direction(new Arrays());
                 Assert.Equal(new Arrays().Rectangular, arrays.Rectangular);
