@@ -56,7 +56,7 @@ namespace TalraZo.System.Runtime.Serialization
 			// Pass the object on to its container
 			if(Member != null) // Non-Array
 			{
-				DeserializationRecord holder = manager.es(ContainerId);
+				DeserializationRecord holder = manager.GetRecord(ContainerId);
 				if(holder.IsRegistered)
 				{
 					holder.FixupMember(manager, Member, this.Instance);
@@ -66,7 +66,7 @@ namespace TalraZo.System.Runtime.Serialization
 			else if(ArrayIndex != null)
 			{
 				// Array work...
-				DeserializationRecord holder = manager.es(ContainerId);
+				DeserializationRecord holder = manager.GetRecord(ContainerId);
 				if(holder.IsRegistered) 
 					holder.SetArrayElement(this.Instance, ArrayIndex);
 			}
@@ -137,13 +137,13 @@ namespace TalraZo.System.Runtime.Serialization
 
 			while(fixupEntry != null)
 			{
-				if(fixupEntry.ex(manager, strictBinding))
+				if(fixupEntry.TryFixup(manager, strictBinding))
 				{
 					UnlinkFixup(fixupEntry, prior, isForward);
 					if(isForward)
-						fixupEntry.eu.RemoveFixup(fixupEntry, false);
+						fixupEntry.Reference.RemoveFixup(fixupEntry, false);
 					else
-						fixupEntry.et.RemoveFixup(fixupEntry, true);
+						fixupEntry.Target.RemoveFixup(fixupEntry, true);
 		
 				}
 				else   // We were unable to do this fixup 
@@ -151,7 +151,7 @@ namespace TalraZo.System.Runtime.Serialization
 					prior = fixupEntry;
 					returnValue = false;
 				}
-				fixupEntry = isForward ? fixupEntry.ev : fixupEntry.ew;
+				fixupEntry = isForward ? fixupEntry.NextForward : fixupEntry.NextBackward;
 			}
 					
 			return returnValue;
@@ -170,7 +170,7 @@ namespace TalraZo.System.Runtime.Serialization
 					return;
 				}
 				prior = current;
-				current = isForward ? current.ev : current.ew;
+				current = isForward ? current.NextForward : current.NextBackward;
 			}
 		}
 			
@@ -179,16 +179,16 @@ namespace TalraZo.System.Runtime.Serialization
 			if(prior == null)
 			{
 				if(isForward)
-					ForwardFixups = fixupEntry.ev;
+					ForwardFixups = fixupEntry.NextForward;
 				else
-					BackwardFixups = fixupEntry.ew;
+					BackwardFixups = fixupEntry.NextBackward;
 			}
 			else 
 			{
 				if(isForward)
-					prior.ev = fixupEntry.ev;
+					prior.NextForward = fixupEntry.NextForward;
 				else
-					prior.ew = fixupEntry.ew;
+					prior.NextBackward = fixupEntry.NextBackward;
 			}
 		}
 
@@ -196,12 +196,12 @@ namespace TalraZo.System.Runtime.Serialization
 		{
 			if(isForward)
 			{
-				fixup.ev = ForwardFixups;
+				fixup.NextForward = ForwardFixups;
 				ForwardFixups = fixup;
 			}
 			else
 			{
-				fixup.ew = BackwardFixups;	
+				fixup.NextBackward = BackwardFixups;	
 				BackwardFixups = fixup;
 			}
 		}
@@ -225,7 +225,7 @@ namespace TalraZo.System.Runtime.Serialization
 					IDeserializationCallback callback = surrogate as IDeserializationCallback;
 					if(callback!=null && manager!=null)
 						// Register the callback with the object manager
-						manager.eq.Add(new DeserializationCallbackContext(Instance, Info, context, callback));
+						manager.DeserializationCallbacks.Add(new DeserializationCallbackContext(Instance, Info, context, callback));
 				}
 				else if(Instance is ISerializable)
 				{
@@ -273,14 +273,14 @@ namespace TalraZo.System.Runtime.Serialization
 				DeserializationRecord parentHolder;
 
 				// Find the container and set the proper member to our value
-				parentHolder = manager.es(ContainerId);
+				parentHolder = manager.GetRecord(ContainerId);
 				parentHolder.FixupMember(manager, Member, Instance);
 			}
 			else if(ArrayIndex!=null)
 			{
 					//we are an array element. Find the array and assign the proper cell to our value
 					DeserializationRecord parentHolder;
-					parentHolder = manager.es(ContainerId);
+					parentHolder = manager.GetRecord(ContainerId);
 					parentHolder.SetArrayElement(Instance, ArrayIndex);
 			}
 

@@ -13,42 +13,42 @@ namespace TalraZo.System.Runtime.Serialization
 
 	/// <summary>
 	/// A member, array element or SerializationInfo value of one record
-	/// (<see cref="et" />) that waits for the object of another (<see cref="eu" />).
+	/// (<see cref="Target" />) that waits for the object of another (<see cref="Reference" />).
 	/// </summary>
 	internal sealed class FixupEntry
 	{
 		/// <summary>The record to fix; holds this entry in its forward list.</summary>
-		internal DeserializationRecord et;
+		internal DeserializationRecord Target;
 		/// <summary>The record needed; holds this entry in its backward list.</summary>
-		internal DeserializationRecord eu;
+		internal DeserializationRecord Reference;
 		/// <summary>Next entry of the forward list.</summary>
-		internal FixupEntry ev;
+		internal FixupEntry NextForward;
 		/// <summary>Next entry of the backward list.</summary>
-		internal FixupEntry ew;
+		internal FixupEntry NextBackward;
 		private MemberInfo member;
 		private int[] arrayIndex;
 		private string name;
 
-		internal FixupEntry( DeserializationRecord target, DeserializationRecord needed, MemberInfo member, int[] arrayIndex, string name )
+		internal FixupEntry( DeserializationRecord target, DeserializationRecord reference, MemberInfo member, int[] arrayIndex, string name )
 		{
-			et = target;
-			eu = needed;
+			Target = target;
+			Reference = reference;
 			this.member = member;
 			this.arrayIndex = arrayIndex;
 			this.name = name;
 		}
 
 		/// <summary>Carries the fixup out when both objects are there; says whether it did.</summary>
-		internal bool ex( ObjectManager manager, bool strictBinding )
+		internal bool TryFixup( ObjectManager manager, bool strictBinding )
 		{
-			if( !et.IsRegistered || !eu.IsRegistered || eu.NeedsReferenceResolution )
+			if( !Target.IsRegistered || !Reference.IsRegistered || Reference.NeedsReferenceResolution )
 				return false;
 			if( member != null )
-				et.FixupMember( manager, member, eu.Instance );
+				Target.FixupMember( manager, member, Reference.Instance );
 			else if( arrayIndex != null )
-				et.SetArrayElement( eu.Instance, arrayIndex );
-			else if( eu.Instance != null )
-				et.AddValue( name, eu.Instance );
+				Target.SetArrayElement( Reference.Instance, arrayIndex );
+			else if( Reference.Instance != null )
+				Target.AddValue( name, Reference.Instance );
 			return true;
 		}
 	}

@@ -16,7 +16,7 @@ namespace TalraZo.System.Runtime.Serialization
 		private StreamingContext context;
 
 		/// <summary>Callbacks to run once the whole graph is complete.</summary>
-		internal List<DeserializationCallbackContext> eq = new List<DeserializationCallbackContext>();
+		internal List<DeserializationCallbackContext> DeserializationCallbacks = new List<DeserializationCallbackContext>();
 
 		internal ObjectManager( ISurrogateSelector selector, StreamingContext context )
 		{
@@ -25,7 +25,7 @@ namespace TalraZo.System.Runtime.Serialization
 		}
 
 		/// <summary>Finds the record of an id, or creates it.</summary>
-		internal DeserializationRecord es( long id )
+		internal DeserializationRecord GetRecord( long id )
 		{
 			DeserializationRecord record;
 			if( !records.TryGetValue( id, out record ) )
@@ -38,12 +38,12 @@ namespace TalraZo.System.Runtime.Serialization
 
 		internal void RegisterObject( object obj, long id, SerializationInfo info, long containerId, MemberInfo member, int[] arrayIndex )
 		{
-			DeserializationRecord record = es( id );
+			DeserializationRecord record = GetRecord( id );
 			record.Populate( info, containerId, member, arrayIndex, obj, obj is IObjectReference ? FixupStatus.Registered : FixupStatus.ReferenceSolved );
 			registered.Add( record );
 			IDeserializationCallback callback = obj as IDeserializationCallback;
 			if( callback != null )
-				eq.Add( new DeserializationCallbackContext( obj, null, context, callback ) );
+				DeserializationCallbacks.Add( new DeserializationCallbackContext( obj, null, context, callback ) );
 		}
 
 		/// <summary>Gives the object of an id when it can be used now, else null.</summary>
@@ -65,23 +65,23 @@ namespace TalraZo.System.Runtime.Serialization
 
 		internal void RecordFixup( long containerId, MemberInfo member, long referenceId )
 		{
-			AddFixup( new FixupEntry( es( containerId ), es( referenceId ), member, null, null ) );
+			AddFixup( new FixupEntry( GetRecord( containerId ), GetRecord( referenceId ), member, null, null ) );
 		}
 
 		internal void RecordArrayElementFixup( long arrayId, int[] index, long referenceId )
 		{
-			AddFixup( new FixupEntry( es( arrayId ), es( referenceId ), null, index, null ) );
+			AddFixup( new FixupEntry( GetRecord( arrayId ), GetRecord( referenceId ), null, index, null ) );
 		}
 
 		internal void RecordDelayedFixup( long objectId, string name, long referenceId )
 		{
-			AddFixup( new FixupEntry( es( objectId ), es( referenceId ), null, null, name ) );
+			AddFixup( new FixupEntry( GetRecord( objectId ), GetRecord( referenceId ), null, null, name ) );
 		}
 
 		private static void AddFixup( FixupEntry fixup )
 		{
-			fixup.et.AddFixup( fixup, true );
-			fixup.eu.AddFixup( fixup, false );
+			fixup.Target.AddFixup( fixup, true );
+			fixup.Reference.AddFixup( fixup, false );
 		}
 
 		/// <summary>Carries out the fixups and completes every object, as far as their references allow.</summary>
@@ -114,7 +114,7 @@ namespace TalraZo.System.Runtime.Serialization
 		/// <summary>Runs the deserialization callbacks of the completed graph.</summary>
 		internal void RaiseDeserializationEvent()
 		{
-			foreach( DeserializationCallbackContext callback in eq )
+			foreach( DeserializationCallbackContext callback in DeserializationCallbacks )
 				callback.Invoke();
 		}
 	}
