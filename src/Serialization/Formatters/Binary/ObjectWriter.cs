@@ -113,8 +113,8 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 			else
 			{
 				bool system = metadata.assemblyName == TypeTable.corlibAssemblyName;
-				StoreTypeName( writer, metadata.assemblyName );
-				metadata.WriteTypeNames( this, writer );
+				StoreAssemblyName( writer, metadata.assemblyName );
+				metadata.WriteAssemblyNames( this, writer );
 				if( system )
 					writer.Write( (byte)(withTypes ? BinaryHeader.SystemClassWithMembersAndTypes : BinaryHeader.SystemClassWithMembers) );
 				else
@@ -161,7 +161,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 					baseElementType = baseElementType.GetElementType();
 				string assemblyName, typeName;
 				FormatterServices.GetFormattedType( baseElementType, out assemblyName, out typeName );
-				StoreTypeName( writer, assemblyName );
+				StoreAssemblyName( writer, assemblyName );
 
 				writer.Write( (byte)BinaryHeader.BinaryArray );
 				writer.Write( (int)id );
@@ -172,7 +172,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				if( !zeroBased )
 					for( int i = 0; i < rank; i++ )
 						writer.Write( array.GetLowerBound( i ) );
-				StorePrimitive( writer, elementType );
+				StoreTypePrefix( writer, elementType );
 				StoreType( writer, elementType );
 			}
 
@@ -208,7 +208,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 		}
 
 		/// <summary>Writes the library record of an assembly once, before a record names it.</summary>
-		internal void StoreTypeName( BinaryWriter writer, string assemblyName )
+		internal void StoreAssemblyName( BinaryWriter writer, string assemblyName )
 		{
 			if( assemblyName == TypeTable.corlibAssemblyName || libraries.ContainsKey( assemblyName ) )
 				return;
@@ -220,7 +220,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 		}
 
 		/// <summary>Writes the binary type of a member.</summary>
-		internal static void StorePrimitive( BinaryWriter writer, Type type )
+		internal static void StoreTypePrefix( BinaryWriter writer, Type type )
 		{
 			writer.Write( (byte)TypeTable.GetTypePrefix( type ) );
 		}

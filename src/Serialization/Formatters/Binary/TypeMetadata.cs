@@ -56,13 +56,13 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 		#region Methods
 
 		/// <summary>
-		/// Writes the names of the member types through the <paramref name="serializer" />.
+		/// Writes the assemblies of the member types through the <paramref name="serializer" />.
 		/// </summary>
 		/// <param name="serializer"><see cref="ObjectWriter" /> used internally.</param>
 		/// <param name="writer"><see cref="BinaryWriter" /> stream.</param>
-		internal void WriteTypeNames( ObjectWriter serializer, BinaryWriter writer )
+		internal void WriteAssemblyNames( ObjectWriter serializer, BinaryWriter writer )
 		{
-			string _typeName, _assemblyName;
+			string _assemblyName, _typeName;
 
 			//
 			//	For bootstrapping we store metadata values that are supposed to come from
@@ -77,8 +77,8 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 					while( _type.IsArray )
 						_type = _type.GetElementType();
 
-					FormatterServices.GetFormattedType( _type, out _typeName, out _assemblyName );
-					serializer.StoreTypeName( writer, _typeName );
+					FormatterServices.GetFormattedType( _type, out _assemblyName, out _typeName );
+					serializer.StoreAssemblyName( writer, _assemblyName );
 				}
 				return;
 			}
@@ -91,12 +91,12 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				Type _type = ((FieldInfo)members[ i ]).FieldType;
 				while( _type.IsArray )
 					_type = _type.GetElementType();
-				FormatterServices.GetFormattedType( _type, out _typeName, out _assemblyName );
-				serializer.StoreTypeName( writer, _typeName );
+				FormatterServices.GetFormattedType( _type, out _assemblyName, out _typeName );
+				serializer.StoreAssemblyName( writer, _assemblyName );
 			}
 		}
 
-		internal void WriteMemberInfo( ObjectWriter serializer, BinaryWriter writer, bool store )
+		internal void WriteMemberInfo( ObjectWriter serializer, BinaryWriter writer, bool withTypes )
 		{
 			if( serializationInfo != null )
 			{
@@ -107,7 +107,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 				for( int i = 0; i < serializationInfo.ElementCount; i++ )
 					writer.Write( _names[ i ] );
 				for( int i = 0; i < serializationInfo.ElementCount; i++ )
-					ObjectWriter.StorePrimitive( writer, _types[ i ] );
+					ObjectWriter.StoreTypePrefix( writer, _types[ i ] );
 				for( int i = 0; i < serializationInfo.ElementCount; i++ )
 					serializer.StoreType( writer, _types[ i ] );
 				return;
@@ -116,10 +116,10 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
 			writer.Write( members.Length );
 			for( int i = 0; i < members.Length; i++ )
 				writer.Write( members[ i ].Name );
-			if( store )
+			if( withTypes )
 			{
 				for( int i = 0; i < members.Length; i++ )
-					ObjectWriter.StorePrimitive( writer, ((FieldInfo)members[ i ]).FieldType );
+					ObjectWriter.StoreTypePrefix( writer, ((FieldInfo)members[ i ]).FieldType );
 				for( int i = 0; i < members.Length; i++ )
 					serializer.StoreType( writer, ((FieldInfo)members[ i ]).FieldType );
 			}
