@@ -53,28 +53,28 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
             _primitiveTypes[(int) PrimitiveType.UInt64] = typeof(ulong);
             _primitiveTypes[(int) PrimitiveType.Null] = null;
             _primitiveTypes[(int) PrimitiveType.String] = typeof(string);
-            _typeCodes[3] = 1;
-            _typeCodes[6] = 2;
-            _typeCodes[4] = 3;
-            _typeCodes[0x10] = 13;
-            _typeCodes[15] = 5;
-            _typeCodes[14] = 6;
-            _typeCodes[7] = 7;
-            _typeCodes[9] = 8;
-            _typeCodes[11] = 9;
-            _typeCodes[5] = 10;
-            _typeCodes[13] = 11;
-            _typeCodes[8] = 14;
-            _typeCodes[10] = 15;
-            _typeCodes[12] = 0x10;
-            _typeCodes[18] = 0x12;
+            _typeCodes[(int) TypeCode.Boolean] = (byte) PrimitiveType.Boolean;
+            _typeCodes[(int) TypeCode.Byte] = (byte) PrimitiveType.Byte;
+            _typeCodes[(int) TypeCode.Char] = (byte) PrimitiveType.Char;
+            _typeCodes[(int) TypeCode.DateTime] = (byte) PrimitiveType.DateTime;
+            _typeCodes[(int) TypeCode.Decimal] = (byte) PrimitiveType.Decimal;
+            _typeCodes[(int) TypeCode.Double] = (byte) PrimitiveType.Double;
+            _typeCodes[(int) TypeCode.Int16] = (byte) PrimitiveType.Int16;
+            _typeCodes[(int) TypeCode.Int32] = (byte) PrimitiveType.Int32;
+            _typeCodes[(int) TypeCode.Int64] = (byte) PrimitiveType.Int64;
+            _typeCodes[(int) TypeCode.SByte] = (byte) PrimitiveType.SByte;
+            _typeCodes[(int) TypeCode.Single] = (byte) PrimitiveType.Single;
+            _typeCodes[(int) TypeCode.UInt16] = (byte) PrimitiveType.UInt16;
+            _typeCodes[(int) TypeCode.UInt32] = (byte) PrimitiveType.UInt32;
+            _typeCodes[(int) TypeCode.UInt64] = (byte) PrimitiveType.UInt64;
+            _typeCodes[(int) TypeCode.String] = (byte) PrimitiveType.String;
         }
 
         public static byte GetBinaryTypeCode(Type type)
         {
             if (type == typeof(TimeSpan))
             {
-                return 12;
+                return (byte) PrimitiveType.TimeSpan;
             }
             return _typeCodes[(int) Type.GetTypeCode(type)];
         }
@@ -114,8 +114,8 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
             {
                 return TypePrefix.RuntimeType;
             }
-            string str2 = null;
-            if (FormatterServices.GetRuntimeType(type, out str2))
+            string runtimeTypeName = null;
+            if (FormatterServices.GetRuntimeType(type, out runtimeTypeName))
             {
                 return TypePrefix.RuntimeType;
             }
@@ -128,39 +128,39 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
             {
                 for (int j = 0; j < size; j += 8)
                 {
-                    byte num1 = byteArray[j];
+                    byte swap = byteArray[j];
                     byteArray[j] = byteArray[j + 7];
-                    byteArray[j + 7] = num1;
-                    num1 = byteArray[j + 1];
+                    byteArray[j + 7] = swap;
+                    swap = byteArray[j + 1];
                     byteArray[j + 1] = byteArray[j + 6];
-                    byteArray[j + 6] = num1;
-                    num1 = byteArray[j + 2];
+                    byteArray[j + 6] = swap;
+                    swap = byteArray[j + 2];
                     byteArray[j + 2] = byteArray[j + 5];
-                    byteArray[j + 5] = num1;
-                    num1 = byteArray[j + 3];
+                    byteArray[j + 5] = swap;
+                    swap = byteArray[j + 3];
                     byteArray[j + 3] = byteArray[j + 4];
-                    byteArray[j + 4] = num1;
+                    byteArray[j + 4] = swap;
                 }
             }
             else if (dataSize == 4)
             {
                 for (int i = 0; i < size; i += 4)
                 {
-                    byte num = byteArray[i];
+                    byte swap = byteArray[i];
                     byteArray[i] = byteArray[i + 3];
-                    byteArray[i + 3] = num;
-                    num = byteArray[i + 1];
+                    byteArray[i + 3] = swap;
+                    swap = byteArray[i + 1];
                     byteArray[i + 1] = byteArray[i + 2];
-                    byteArray[i + 2] = num;
+                    byteArray[i + 2] = swap;
                 }
             }
             else if (dataSize == 2)
             {
                 for (int k = 0; k < size; k += 2)
                 {
-                    byte num2 = byteArray[k];
+                    byte swap = byteArray[k];
                     byteArray[k] = byteArray[k + 1];
-                    byteArray[k + 1] = num2;
+                    byteArray[k + 1] = swap;
                 }
             }
         }
