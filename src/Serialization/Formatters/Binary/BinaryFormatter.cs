@@ -137,7 +137,7 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
             BinaryReader reader = new BinaryReader(serializationStream);
             reader.ReadByte();
             reader.ReadInt32();
-            bool flag = reader.ReadInt32() == 2;
+            bool hasHeaders = reader.ReadInt32() == 2;
             reader.ReadInt32();
             reader.ReadInt32();
             switch (((BinaryHeader)reader.PeekChar()))
@@ -147,13 +147,13 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
                     return null;
             }
             Header[] headers;
-            ObjectReader reader2 = new ObjectReader(this);
-            object obj2 = reader2.Deserialize(reader, flag, out headers);
+            ObjectReader objectReader = new ObjectReader(this);
+            object graph = objectReader.Deserialize(reader, hasHeaders, out headers);
             if (handler != null)
             {
                 handler(headers);
             }
-            return obj2;
+            return graph;
         }
 
         internal IMessage ReadCallMessage(Stream serializationStream, HeaderHandler handler, IMethodCallMessage methodCallMessage)
@@ -206,29 +206,29 @@ namespace TalraZo.System.Runtime.Serialization.Formatters.Binary
                 throw new ArgumentNullException("serializationStream");
             }
             BinaryWriter binaryWriter = new BinaryWriter(serializationStream);
-            binaryWriter.Write((byte)0);
+            binaryWriter.Write((byte)BinaryHeader.SerializedStreamHeader);
             binaryWriter.Write(1);
             binaryWriter.Write((headers != null) ? 2 : -1);
             binaryWriter.Write(1);
             binaryWriter.Write(0);
-            IMethodCallMessage begin = graph as IMethodCallMessage;
-            if (begin != null)
+            IMethodCallMessage call = graph as IMethodCallMessage;
+            if (call != null)
             {
-                ObjectWriter.Serialize(binaryWriter, this, begin, headers);
+                ObjectWriter.Serialize(binaryWriter, this, call, headers);
                 
             }
             else
             {
-                IMethodReturnMessage resp = graph as IMethodReturnMessage;
-                if (resp != null)
+                IMethodReturnMessage methodReturn = graph as IMethodReturnMessage;
+                if (methodReturn != null)
                 {
-                    ObjectWriter.Serialize(binaryWriter, this, resp, headers);
+                    ObjectWriter.Serialize(binaryWriter, this, methodReturn, headers);
                 }
                 else
                 {
                     ObjectWriter objectWriter = new ObjectWriter(this);
                     objectWriter.Serialize(binaryWriter, graph, headers);
-                    binaryWriter.Write((byte)11);
+                    binaryWriter.Write((byte)BinaryHeader.MessageEnd);
                 }
             }
             binaryWriter.Flush();
