@@ -42,7 +42,7 @@ namespace TalraZo.System.Runtime.Serialization {
         private static StringDictionary reverseAssemblyRedirects = new StringDictionary();
         private static NonSerializedMemberMap nonSerializedMembers = new NonSerializedMemberMap();
         private static Binder defaultBinder = Type.DefaultBinder;
-        private static MemberInfoCache2 memberInfoCache = new MemberInfoCache2(16);
+        private static MemberInfoCache memberInfoCache = new MemberInfoCache(16);
         private static SerializableTypeRegistry serializableTypes = new SerializableTypeRegistry();
         internal static readonly Type[] EmptyTypes = new Type[0];
         internal static readonly Object[] EmptyObjects = new Object[0];
@@ -102,8 +102,8 @@ namespace TalraZo.System.Runtime.Serialization {
             }
         }
 
-        private sealed class MemberInfoCache2 : Dictionary<TypeContextKey, MemberInfo[]> {
-            public MemberInfoCache2(int capacity) : base(capacity) {
+        private sealed class MemberInfoCache : Dictionary<TypeContextKey, MemberInfo[]> {
+            public MemberInfoCache(int capacity) : base(capacity) {
             }
         }
 
@@ -472,7 +472,7 @@ namespace TalraZo.System.Runtime.Serialization {
                     throw new ArgumentNullException(
                         String.Format(CultureInfo.InvariantCulture, AssemblyResources.me, i));
                 if (member.MemberType != MemberTypes.Field)
-                    SerializationException.ThrowFormatted(AssemblyResources.md, (Object)i);
+                    SerializationException.ThrowFormatted(AssemblyResources.md, i);
                 FieldInfo field = member as FieldInfo;
                 if (field != null) {
                     data[i] =
@@ -570,11 +570,9 @@ namespace TalraZo.System.Runtime.Serialization {
                 {
                     ResolveObjectConstructionEventArgs args = new ResolveObjectConstructionEventArgs(type);
 
-                    foreach (Delegate currentHandler in handler.GetInvocationList())
+                    foreach (ResolveObjectConstructionEventHandler currentHandler in handler.GetInvocationList())
                     {
-                        ResolveObjectConstructionEventHandler currHandler =
-                            (ResolveObjectConstructionEventHandler)currentHandler;
-                        currHandler(null, args);
+                        currentHandler(null, args);
 
                         if (args.Result != null)
                         {
@@ -586,9 +584,7 @@ namespace TalraZo.System.Runtime.Serialization {
                 throw new MissingMethodException(
                     String.Format(CultureInfo.InvariantCulture, AssemblyResources.mb, type.FullName));
             }
-            object result = info.Invoke(EmptyObjects);
-
-            return result;
+            return info.Invoke(EmptyObjects);
         }
 
         private static MemberInfo[] GetSerializableMembersCore(Type type) {
@@ -633,16 +629,16 @@ namespace TalraZo.System.Runtime.Serialization {
                 {
                     return members;
                 }
-                Type[] arr_types;
-                int arr_count;
-                bool uniqueNames = GetParentTypes(type, out arr_types, out arr_count);
-                if (arr_count <= 0) // No type to deal with
+                Type[] parentTypes;
+                int parentTypeCount;
+                bool uniqueNames = GetParentTypes(type, out parentTypes, out parentTypeCount);
+                if (parentTypeCount <= 0) // No type to deal with
                     return members;
 
                 ArrayList aFields = new ArrayList();
 
-                for (int j = 0; j < arr_count; j++) {
-                    type = arr_types[j];
+                for (int j = 0; j < parentTypeCount; j++) {
+                    type = parentTypes[j];
                     CheckSerializable(type);
                     Type parentDefinition = type;
                     if (parentDefinition.IsGenericType)
@@ -689,7 +685,7 @@ namespace TalraZo.System.Runtime.Serialization {
                         String.Format(CultureInfo.InvariantCulture, AssemblyResources.me, i));
                 if (data[i] != null) {
                     if (member.MemberType != MemberTypes.Field)
-                        SerializationException.ThrowFormatted(AssemblyResources.md, (Object)i);
+                        SerializationException.ThrowFormatted(AssemblyResources.md, i);
                     ((FieldInfo)member).SetValue(obj, data[i], BindingFlags.Default, defaultBinder, null);
                 }
             }
@@ -751,10 +747,8 @@ namespace TalraZo.System.Runtime.Serialization {
                 if (eventHandler == null)
                     return false;
                 ResolveTypeIsSerializableEventArgs args = new ResolveTypeIsSerializableEventArgs(type, false);
-                foreach (Delegate currentHandler in eventHandler.GetInvocationList()) {
-                    ResolveTypeIsSerializableEventHandler currHandler =
-                        (ResolveTypeIsSerializableEventHandler)currentHandler;
-                    currHandler(null, args);
+                foreach (ResolveTypeIsSerializableEventHandler currentHandler in eventHandler.GetInvocationList()) {
+                    currentHandler(null, args);
                     if (args.Result)
                         return true;
                 }
