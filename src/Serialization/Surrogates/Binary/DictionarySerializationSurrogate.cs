@@ -50,15 +50,14 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
             // note if the IEqualityComparer does not support serialization
             // an exception will be thrown and serialization will fail.
 
-            Type dictType = typeof(Dictionary<,>);
-            Type myType = dictType.MakeGenericType(new Type[] { typeof(TKey), typeof(TValue) });
+            Type myType = typeof(Dictionary<TKey, TValue>);
             
             FieldInfo version = myType.GetField("version", BindingFlags.NonPublic | BindingFlags.Instance) ?? myType.GetField("_version", BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo buckets = myType.GetField("buckets", BindingFlags.NonPublic | BindingFlags.Instance) ?? myType.GetField("_buckets", BindingFlags.NonPublic | BindingFlags.Instance);
 
             info.AddValue("Version", (int)version.GetValue(obj));
-            int[] buckets1 = (int[])buckets.GetValue(obj);
-            info.AddValue("HashSize", buckets1 == null ? 0 : buckets1.Length);
+            int[] bucketArray = (int[])buckets.GetValue(obj);
+            info.AddValue("HashSize", bucketArray == null ? 0 : bucketArray.Length);
 
             info.AddValue("Comparer", dict.Comparer);
 
@@ -82,15 +81,14 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
             DeserializationCallbackContext context = (DeserializationCallbackContext)sender;
             Dictionary<TKey, TValue> dict = (Dictionary<TKey, TValue>)context.Object;
 
-            Type dictType = typeof(Dictionary<,>);
-            Type myType = dictType.MakeGenericType(new Type[] { typeof(TKey), typeof(TValue) });
+            Type myType = typeof(Dictionary<TKey, TValue>);
             
             // comparer has to be set separately, because
             // when it is passed to the constructor
             // and its null, it becomes the "default" comparer.
 
             FieldInfo _comparer = myType.GetField("comparer", BindingFlags.Instance | BindingFlags.NonPublic) ?? myType.GetField("_comparer", BindingFlags.Instance | BindingFlags.NonPublic);
-            _comparer.SetValue(context.Object, (IEqualityComparer<TKey>)
+            _comparer.SetValue(context.Object,
                 context.SerializationInfo.GetValue("Comparer", typeof(IEqualityComparer<TKey>)));
 
             KeyValuePair<TKey, TValue>[] pairs = (KeyValuePair<TKey, TValue>[])

@@ -106,7 +106,7 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 		/// <param name="info">Objects container.</param>
 		/// <param name="context"><see cref="StreamingContext" />Of the serialization process.</param>
 		/// <param name="selector"><see cref="ISurrogateSelector" /> of the serialization process.</param>
-		/// <returns>Сгенерированный объект.</returns>
+		/// <returns>The given <paramref name="obj" />.</returns>
 		object ISerializationSurrogate.SetObjectData( object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector )
 		{
 			if( info == null )

@@ -42,8 +42,7 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 		{
 			LinkedList<T> linkedList = (LinkedList<T>)obj;
 
-			Type _type = typeof( LinkedList<> );
-			Type _genType = _type.MakeGenericType( new Type[] { typeof( T ) } );
+			Type _genType = typeof( LinkedList<T> );
 
 			FieldInfo _version = _genType.GetField( 
 				"version",
@@ -68,7 +67,7 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 		/// <param name="info">Objects container.</param>
 		/// <param name="context"><see cref="StreamingContext" />Of the serialization process.</param>
 		/// <param name="selector"><see cref="ISurrogateSelector" /> of the serialization process.</param>
-		/// <returns>Сгенерированный объект.</returns>
+		/// <returns>The given <paramref name="obj" />.</returns>
 		object ISerializationSurrogate.SetObjectData( object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector )
 		{
 			return obj;
@@ -106,14 +105,13 @@ namespace TalraZo.System.Runtime.Serialization.Surrogates.Binary
 			}
 
 
-			Type _type = typeof( LinkedList<> );
-			Type _genType = _type.MakeGenericType( new Type[] { typeof( T ) } );
+			Type _genType = typeof( LinkedList<T> );
 
-			FieldInfo _version_Field = _genType.GetField( 
+			FieldInfo _versionField = _genType.GetField( 
 				"version",
 				BindingFlags.NonPublic | BindingFlags.Instance );
 
-			_version_Field.SetValue( _linkedList, _version );
+			_versionField.SetValue( _linkedList, _version );
 		}
 		#endregion
 	}
