@@ -20,7 +20,7 @@ namespace TalraZo.System.Runtime.Serialization
 		public override bool Equals( object obj )
 		{
 			TypeContextKey _other = obj as TypeContextKey;
-			return _other != null && (object)_other.type == (object)type && _other.context.State == context.State;
+			return _other != null && _other.type == type && _other.context.State == context.State;
 		}
 
 		public override int GetHashCode()

@@ -10,9 +10,9 @@ namespace TalraZo.System.Runtime.Remoting.Messaging
 
         public object Clone()
         {
-            CallContextSecurityData data1 = new CallContextSecurityData();
-            data1.principal = this.principal;
-            return data1;
+            CallContextSecurityData data = new CallContextSecurityData();
+            data.principal = this.principal;
+            return data;
         } 
         
         internal bool HasInfo
